@@ -159,7 +159,7 @@ namespace Boostera
                         {
                             using (StreamReader reader = new StreamReader(cryptoStream))
                             {
-                                data = reader.ReadLine();
+                                data = reader.ReadToEnd();
                             }
                         }
                     }

@@ -43,7 +43,7 @@ namespace Boostera
         {
             try
             {
-                if (!Directory.Exists(Path.GetDirectoryName(boosteraKeyPath)))
+                if (Path.GetDirectoryName(boosteraKeyPath) != string.Empty && !Directory.Exists(Path.GetDirectoryName(boosteraKeyPath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(boosteraKeyPath));
                 }

@@ -34,6 +34,19 @@ namespace Boostera.Tests
 
             Assert.False(HistoryEncrypted.CreateKey(keyPath));
             Assert.Equal(keyXml, File.ReadAllText(keyPath));
+
+            // A bare file name puts the key file in the current folder.
+            string currentDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(keyPath));
+            try
+            {
+                Assert.True(HistoryEncrypted.CreateKey("Current.key"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(currentDirectory);
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "keys", "Current.key")));
         }
 
         [Fact]

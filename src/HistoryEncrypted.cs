@@ -89,17 +89,17 @@ namespace Boostera
             byte[] initializationVector = new byte[16];
             RandomNumberGenerator.Fill(initializationVector);
 
-            using (RijndaelManaged AesManaged = new RijndaelManaged())
+            using (RijndaelManaged aes = new RijndaelManaged())
             {
-                AesManaged.BlockSize = 128;
-                AesManaged.KeySize = 256;
-                AesManaged.Mode = CipherMode.CBC;
+                aes.BlockSize = 128;
+                aes.KeySize = 256;
+                aes.Mode = CipherMode.CBC;
                 // PKCS7 always pads up to the next multiple of 16 bytes. For example, 20 bytes of
                 // UTF-8 become 32, and exactly 16 bytes also become 32.
-                AesManaged.Padding = PaddingMode.PKCS7;
-                AesManaged.Key = key;
-                AesManaged.IV = initializationVector;
-                ICryptoTransform cryptoTransform = AesManaged.CreateEncryptor(AesManaged.Key, AesManaged.IV);
+                aes.Padding = PaddingMode.PKCS7;
+                aes.Key = key;
+                aes.IV = initializationVector;
+                ICryptoTransform cryptoTransform = aes.CreateEncryptor(aes.Key, aes.IV);
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoTransform, CryptoStreamMode.Write))
@@ -141,17 +141,17 @@ namespace Boostera
 
                 byte[] key = rsa.Decrypt(Convert.FromBase64String(historyEncrypted.Key), false);
                 byte[] initializationVector = rsa.Decrypt(Convert.FromBase64String(historyEncrypted.Iv), false);
-                using (RijndaelManaged AesManaged = new RijndaelManaged())
+                using (RijndaelManaged aes = new RijndaelManaged())
                 {
                     // These settings must match EncryptData exactly, or the padding check fails
                     // when the stream is read.
-                    AesManaged.BlockSize = 128;
-                    AesManaged.KeySize = 256;
-                    AesManaged.Mode = CipherMode.CBC;
-                    AesManaged.Padding = PaddingMode.PKCS7;
-                    AesManaged.Key = key;
-                    AesManaged.IV = initializationVector;
-                    ICryptoTransform cryptoTransform = AesManaged.CreateDecryptor(AesManaged.Key, AesManaged.IV);
+                    aes.BlockSize = 128;
+                    aes.KeySize = 256;
+                    aes.Mode = CipherMode.CBC;
+                    aes.Padding = PaddingMode.PKCS7;
+                    aes.Key = key;
+                    aes.IV = initializationVector;
+                    ICryptoTransform cryptoTransform = aes.CreateDecryptor(aes.Key, aes.IV);
                     string data = string.Empty;
                     using (MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(historyEncrypted.Data)))
                     {
